@@ -24,7 +24,8 @@ namespace Genie.Pipes
         private readonly Object _disposeLock = new Object();
 
         /// <summary>
-        /// The native handle is created here and is released only by Dispose.
+        /// The native handle is created here and is released only by Dispose, which the finalizer also
+        /// calls.
         /// </summary>
         public PipeClient(string pipeName, bool bUseLocalEvent)
         {
@@ -51,12 +52,14 @@ namespace Genie.Pipes
         }
 
         /// <summary>
-        /// The finalizer calls Stop, which does nothing, so a client that is never disposed keeps
-        /// its native handle.
+        /// The finalizer destroys the native handle of a client that is never disposed.
         /// </summary>
         ~PipeClient()
         {
             Stop();
+            // A constructor that threw left no native handle, perhaps because the library is missing.
+            if (_nativeClient != IntPtr.Zero)
+                Dispose();
         }
 
         public void Dispose()

@@ -135,8 +135,11 @@ namespace Genie.Pipes
                 return;
 
             // Aborting the listener ends the loop without running its KeepAlive calls; the threads
-            // are background threads in any case.
+            // are background threads in any case. Join waits until its finally has closed the
+            // server's objects, and the reset makes a later Start wait for the new ones.
             _listenThread.Abort();
+            _listenThread.Join();
+            _serverReady.Reset();
 
             var lockTaken = false;
             try
@@ -203,67 +206,85 @@ namespace Genie.Pipes
 
             var clientConnectEvent = new AclEvent(false, EventResetMode.AutoReset, String.Format("Local\\{0}_connect", _pipeStub));
 
-            _serverReady.Set();
-
-            // Today + 1h is always greater than Today, so this loops until the thread is aborted.
-            while (DateTime.Today < DateTime.Today + new TimeSpan(1,0,0))
+            // Stop aborts this thread; the finally below closes the slot that no reader owns yet and
+            // the server's own objects, so that a restart finds none of them.
+            Client client = null;
+            try
             {
-                // Fixed width with D10: slot 7 becomes "0000000007", which is always 20 bytes in
-                // UTF-16.
-                byte[] index = Encoding.Unicode.GetBytes(String.Format("{0:D10}", _clientIndex));
-                Marshal.Copy(index, 0, avgView, index.Length);
+                _serverReady.Set();
 
-                var map = Win32.CreateFileMapping(
-                    (IntPtr) (-1),
-                    IntPtr.Zero,
-                    Win32.FileMapProtection.PageReadWrite,
-                    0,
-                    (uint) BUFFER_SIZE,
-                    String.Format("Local\\{0}_{1}", _pipeStub, _clientIndex));
+                // Today + 1h is always greater than Today, so this loops until the thread is aborted.
+                while (DateTime.Today < DateTime.Today + new TimeSpan(1,0,0))
+                {
+                    // Fixed width with D10: slot 7 becomes "0000000007", which is always 20 bytes in
+                    // UTF-16.
+                    byte[] index = Encoding.Unicode.GetBytes(String.Format("{0:D10}", _clientIndex));
+                    Marshal.Copy(index, 0, avgView, index.Length);
 
-                var client = new Client()
+                    var map = Win32.CreateFileMapping(
+                        (IntPtr) (-1),
+                        IntPtr.Zero,
+                        Win32.FileMapProtection.PageReadWrite,
+                        0,
+                        (uint) BUFFER_SIZE,
+                        String.Format("Local\\{0}_{1}", _pipeStub, _clientIndex));
+
+                    client = new Client()
+                        {
+                            Handle = map,
+                            MemoryMap = Win32.MapViewOfFile(map, Win32.FileMapAccess.FileMapAllAccess, 0, 0, 0),
+                            ClientIndex = _clientIndex,
+                            ClientWriteEvent =
+                                new AclEvent(false, EventResetMode.AutoReset,
+                                             String.Format("Local\\{0}_cwrite{1}", _pipeStub, _clientIndex)),
+                            ServerReadEvent =
+                                new AclEvent(false, EventResetMode.AutoReset,
+                                             String.Format("Local\\{0}_sread{1}", _pipeStub, _clientIndex)),
+                            ClientDoneEvent =
+                                new AclEvent(false, EventResetMode.AutoReset,
+                                             String.Format("Local\\{0}_cdone{1}", _pipeStub, _clientIndex))
+                        };
+                    // Incremented before any client connects, so a slot that is claimed but never used
+                    // is not handed out again.
+                    _clientIndex++;
+
+                    // Announces that a slot is ready, then blocks until a client claims it. Only one
+                    // slot is open at a time.
+                    availClientEvent.Set();
+                    clientConnectEvent.WaitOne();
+                    var thread = new Thread(Read) {IsBackground = true};
+
+                    var lockTaken = false;
+                    try
                     {
-                        Handle = map,
-                        MemoryMap = Win32.MapViewOfFile(map, Win32.FileMapAccess.FileMapAllAccess, 0, 0, 0),
-                        ClientIndex = _clientIndex,
-                        ClientWriteEvent =
-                            new AclEvent(false, EventResetMode.AutoReset,
-                                         String.Format("Local\\{0}_cwrite{1}", _pipeStub, _clientIndex)),
-                        ServerReadEvent =
-                            new AclEvent(false, EventResetMode.AutoReset,
-                                         String.Format("Local\\{0}_sread{1}", _pipeStub, _clientIndex)),
-                        ClientDoneEvent =
-                            new AclEvent(false, EventResetMode.AutoReset,
-                                         String.Format("Local\\{0}_cdone{1}", _pipeStub, _clientIndex))
-                    };
-                // Incremented before any client connects, so a slot that is claimed but never used
-                // is not handed out again.
-                _clientIndex++;
+                        Monitor.Enter(_readThreads, ref lockTaken);
+                        _readThreads[client.ClientIndex] = thread;
+                    }
+                    finally
+                    {
+                        if (lockTaken)
+                            Monitor.Exit(_readThreads);
+                    }
 
-                // Announces that a slot is ready, then blocks until a client claims it. Only one
-                // slot is open at a time.
-                availClientEvent.Set();
-                clientConnectEvent.WaitOne();
-                var thread = new Thread(Read) {IsBackground = true};
-
-                var lockTaken = false;
-                try
-                {
-                    Monitor.Enter(_readThreads, ref lockTaken);
-                    _readThreads[client.ClientIndex] = thread;
-                }
-                finally
-                {
-                    if (lockTaken)
-                        Monitor.Exit(_readThreads);
+                    thread.Start(client);
+                    // From here the reader disposes the slot.
+                    client = null;
                 }
 
-                thread.Start(client);
+                GC.KeepAlive(server);
+                GC.KeepAlive(clientConnectEvent);
+                GC.KeepAlive(availClientEvent);
             }
-
-            GC.KeepAlive(server);
-            GC.KeepAlive(clientConnectEvent);
-            GC.KeepAlive(availClientEvent);
+            finally
+            {
+                if (client != null)
+                    client.Dispose();
+                clientConnectEvent.Close();
+                Win32.UnmapViewOfFile(avgView);
+                Win32.CloseHandle(avgMap);
+                availClientEvent.Close();
+                server.Close();
+            }
         }
 
         private void Read(object clientObj)
@@ -341,8 +362,10 @@ namespace Genie.Pipes
 
                     if (clientDone)
                     {
+                        // BeginInvoke takes a single target, so each handler is started on its own.
                         if (MessageReceived != null)
-                            MessageReceived.BeginInvoke(client, answer.ToString(), null, null);
+                            foreach (MessageReceivedDelegate handler in MessageReceived.GetInvocationList())
+                                handler.BeginInvoke(client, answer.ToString(), null, null);
                         answer = new StringBuilder(BUFFER_SIZE);
                     }
                 }
