@@ -24,8 +24,8 @@ namespace Genie.Pipes
         private readonly Object _disposeLock = new Object();
 
         /// <summary>
-        /// The native handle is created here and is released only by Dispose, which the finalizer also
-        /// calls.
+        /// The native handle is created here and is released only by Dispose, which the finalizer
+        /// also calls.
         /// </summary>
         public PipeClient(string pipeName, bool bUseLocalEvent)
         {
@@ -57,7 +57,8 @@ namespace Genie.Pipes
         ~PipeClient()
         {
             Stop();
-            // A constructor that threw left no native handle, perhaps because the library is missing.
+            // A constructor that threw, perhaps because the library is missing, left no native
+            // handle.
             if (_nativeClient != IntPtr.Zero)
                 Dispose();
         }

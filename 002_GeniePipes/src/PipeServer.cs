@@ -206,8 +206,8 @@ namespace Genie.Pipes
 
             var clientConnectEvent = new AclEvent(false, EventResetMode.AutoReset, String.Format("Local\\{0}_connect", _pipeStub));
 
-            // Stop aborts this thread; the finally below closes the slot that no reader owns yet and
-            // the server's own objects, so that a restart finds none of them.
+            // Stop aborts this thread; the finally below closes the slot that no reader owns yet
+            // and the server's own objects, so that a restart finds none of them.
             Client client = null;
             try
             {
