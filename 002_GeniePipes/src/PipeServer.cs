@@ -103,15 +103,15 @@ namespace Genie.Pipes
 
         public void Start()
         {
-            var eventAcl = new MutexSecurity();
+            var mutexAcl = new MutexSecurity();
             var everyone = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
-            eventAcl.AddAccessRule(new MutexAccessRule(everyone, MutexRights.FullControl, AccessControlType.Allow));
+            mutexAcl.AddAccessRule(new MutexAccessRule(everyone, MutexRights.FullControl, AccessControlType.Allow));
 
             bool createdNew;
 
             // The named mutex acts as a single-instance guard. The ACL lets other accounts open it
             // as well.
-            var server = new Mutex(false, String.Format("Local\\{0}_server", _pipeStub), out createdNew, eventAcl);
+            var server = new Mutex(false, String.Format("Local\\{0}_server", _pipeStub), out createdNew, mutexAcl);
             if (!createdNew)
                 throw new DuplicateServerException("Server with the same name already exists!");
 
@@ -194,7 +194,7 @@ namespace Genie.Pipes
 
             // 22 bytes hold the ten UTF-16 digits of the next slot number (20 bytes) plus room for
             // a terminator.
-            var avgMap = Win32.CreateFileMapping(
+            var availMap = Win32.CreateFileMapping(
                 (IntPtr) (-1),
                 IntPtr.Zero,
                 Win32.FileMapProtection.PageReadWrite,
@@ -202,7 +202,7 @@ namespace Genie.Pipes
                 22,
                 String.Format("Local\\{0}", _pipeStub));
 
-            var avgView = Win32.MapViewOfFile(avgMap, Win32.FileMapAccess.FileMapAllAccess, 0, 0, 0);
+            var availView = Win32.MapViewOfFile(availMap, Win32.FileMapAccess.FileMapAllAccess, 0, 0, 0);
 
             var clientConnectEvent = new AclEvent(false, EventResetMode.AutoReset, String.Format("Local\\{0}_connect", _pipeStub));
 
@@ -219,7 +219,7 @@ namespace Genie.Pipes
                     // Fixed width with D10: slot 7 becomes "0000000007", which is always 20 bytes in
                     // UTF-16.
                     byte[] index = Encoding.Unicode.GetBytes(String.Format("{0:D10}", _clientIndex));
-                    Marshal.Copy(index, 0, avgView, index.Length);
+                    Marshal.Copy(index, 0, availView, index.Length);
 
                     var map = Win32.CreateFileMapping(
                         (IntPtr) (-1),
@@ -280,8 +280,8 @@ namespace Genie.Pipes
                 if (client != null)
                     client.Dispose();
                 clientConnectEvent.Close();
-                Win32.UnmapViewOfFile(avgView);
-                Win32.CloseHandle(avgMap);
+                Win32.UnmapViewOfFile(availView);
+                Win32.CloseHandle(availMap);
                 availClientEvent.Close();
                 server.Close();
             }
