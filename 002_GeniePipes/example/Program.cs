@@ -1,6 +1,5 @@
 using System;
 using System.Threading;
-using Genie.Pipes;
 
 namespace Genie.Pipes.Example
 {

@@ -1,5 +1,4 @@
 using System;
-using Genie.Pipes;
 
 namespace Genie.Pipes
 {
