@@ -292,7 +292,7 @@ namespace Genie.Pipes
             {
 
                 var bytes = new byte[BUFFER_SIZE];
-                var answer = new StringBuilder(BUFFER_SIZE);
+                var message = new StringBuilder(BUFFER_SIZE);
 
                 try
                 {
@@ -353,7 +353,7 @@ namespace Genie.Pipes
                                         System.Globalization.CultureInfo.InvariantCulture, out len)
                         || len < 0 || len > bytes.Length - 20)
                         break;
-                    answer.Append(Encoding.Unicode.GetString(bytes, 20, len));
+                    message.Append(Encoding.Unicode.GetString(bytes, 20, len));
 
                     // Lets the client overwrite the buffer; the data has already been copied into
                     // bytes.
@@ -364,8 +364,8 @@ namespace Genie.Pipes
                         // BeginInvoke takes a single target, so each handler is started on its own.
                         if (MessageReceived != null)
                             foreach (MessageReceivedDelegate handler in MessageReceived.GetInvocationList())
-                                handler.BeginInvoke(client, answer.ToString(), null, null);
-                        answer = new StringBuilder(BUFFER_SIZE);
+                                handler.BeginInvoke(client, message.ToString(), null, null);
+                        message = new StringBuilder(BUFFER_SIZE);
                     }
                 }
 
